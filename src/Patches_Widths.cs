@@ -5,10 +5,11 @@ using Bannerlord.UIExtenderEx.Prefabs2;
 namespace SmithMod
 {
     /// <summary>
-    /// The /.. step selects the parent of CraftingOrdersButton. That container is narrowed to 150
-    /// with no margin, so the added recipe button has room in the same row.
+    /// The /../.. steps select the widget that holds CraftingOrdersButton (its Children element lies
+    /// between). That container is narrowed to 150 with no margin, so the added recipe button has
+    /// room in the same row.
     /// </summary>
-    [PrefabExtension("CraftingCategory", "descendant::ButtonWidget[@Id='CraftingOrdersButton']/..")]
+    [PrefabExtension("CraftingCategory", "descendant::ButtonWidget[@Id='CraftingOrdersButton']/../..")]
     internal sealed class OrderButtonContainerWidthPatch : PrefabExtensionSetAttributePatch
     {
         public override List<Attribute> Attributes => new List<Attribute>

@@ -106,6 +106,7 @@ namespace SmithMod.Managers
             // dropped from memory, and from the user file on the next save.
             _loadedRecipes.Clear();
             _loadedRecipes.AddRange(distinct);
+            _loadedRecipes.ForEach(r => r.MigrateV1ToV2());
 
             // 按时间倒序排列
             _loadedRecipes.Sort((a, b) => b.CreateTimestamp.CompareTo(a.CreateTimestamp));
@@ -225,6 +226,7 @@ namespace SmithMod.Managers
                 int importedCount = 0;
                 foreach (var recipe in root.Recipes)
                 {
+                    recipe.MigrateV1ToV2();
                     // Imported ids are kept as they are. With overwrite, an entry with the same id
                     // is replaced even if it is a preset. A repeated id later in the same file
                     // counts as existing.
