@@ -50,8 +50,11 @@ internal sealed class CraftingScreen
             .Where(b => b.Attribute("Command.Click") != null && !b.Ancestors("ItemTemplate").Any() && Visible(b, m.Root))
             .Select(b => (b, m.Root)));
 
-    private (XElement List, object Root) RecipeList() =>
-        _movies.SelectMany(m => m.Movie.Descendants().Where(e => (string?)e.Attribute("DataSource") == "{RecipeList}").Select(e => (e, m.Root))).FirstOrDefault();
+    /// <summary>The first element of either movie whose attribute has the value, with that movie's root data source.</summary>
+    private (XElement Element, object Root) Find(string attribute, string value) =>
+        _movies.SelectMany(m => m.Movie.Descendants().Where(e => (string?)e.Attribute(attribute) == value).Select(e => (e, m.Root))).FirstOrDefault();
+
+    private (XElement List, object Root) RecipeList() => Find("DataSource", "{RecipeList}");
 
     private static List<ViewModel> Entries(XElement list, object root) =>
         (ContextOf(list, root) as IEnumerable)?.Cast<ViewModel>().ToList() ?? [];
@@ -91,8 +94,8 @@ internal sealed class CraftingScreen
             var state = IsFalse(Bound(button, "IsEnabled", root)) ? "disabled" : "enabled";
             Console.WriteLine($"button {(string?)button.Attribute("Id") ?? "-"} \"{text}\" {button.Attribute("Command.Click")!.Value} {state}");
         }
-        var popup = _movies.SelectMany(m => m.Movie.Descendants().Where(e => (string?)e.Attribute("Id") == "RecipePopupContainer").Select(e => Visible(e, m.Root)));
-        Console.WriteLine($"RecipePopupContainer: {(popup.FirstOrDefault() ? "visible" : "hidden")}");
+        var (popup, popupRoot) = Find("Id", "RecipePopupContainer");
+        Console.WriteLine($"RecipePopupContainer: {(popup != null && Visible(popup, popupRoot) ? "visible" : "hidden")}");
         var (list, listRoot) = RecipeList();
         if (list != null)
         {
