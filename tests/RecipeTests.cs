@@ -266,12 +266,14 @@ public class RecipeTests
         using var game = new GameSession();
         object V1(string id) => new
         {
-            SchemaVersion = 1, RecipeId = id, RecipeName = id, WeaponTemplateId = "OneHandedSword",
+            RecipeId = id, RecipeName = id, WeaponTemplateId = "OneHandedSword",
             BladePieceId = "empire_blade_2", GuardPieceId = "empire_guard_2", HandlePieceId = "empire_grip_1", PommelPieceId = "empire_pommel_1",
             BladeSize = 120, GuardSize = 100, HandleSize = 100, PommelSize = 100
         };
-        GameSession.WriteRecipes(game.UserFile, V1("Legacy"));
-        GameSession.WriteRecipes(Path.Combine(game.Desktop, "old.json"), V1("Imported"));
+        var imported = Newtonsoft.Json.Linq.JObject.FromObject(V1("Imported"));
+        imported["SchemaVersion"] = 1;
+        GameSession.WriteRecipes(game.UserFile, V1("Legacy")); // an older file has no version element
+        GameSession.WriteRecipes(Path.Combine(game.Desktop, "old.json"), imported);
         RecipeManager.Instance.LoadAllRecipes();
         game.Run("ExecuteOpenRecipePopup");
         game.Run("ExecuteImportRecipes");

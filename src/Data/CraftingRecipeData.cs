@@ -13,8 +13,8 @@ namespace SmithMod.Data
     [XmlRoot("CraftingRecipe")]
     public class CraftingRecipeData
     {
-        // 当前数据格式版本
-        public int SchemaVersion { get; set; } = 2;
+        // 数据格式版本：旧版 v1 文件没有此字段，故缺省为 1；新建配方显式写 2
+        public int SchemaVersion { get; set; } = 1;
         public string RecipeId { get; set; }
         public string RecipeName { get; set; }
         public string WeaponTemplateId { get; set; }

@@ -9,7 +9,7 @@ namespace SmithMod.Data
     /// </summary>
     [System.Serializable]
     [XmlRoot("RecipeSaveRoot")]
-    internal class RecipeSaveRoot
+    public class RecipeSaveRoot
     {
         public int SchemaVersion { get; set; } = 2;
         [XmlArray("Recipes")]
