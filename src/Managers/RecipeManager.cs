@@ -39,8 +39,7 @@ namespace SmithMod.Managers
             _userConfigDir = Path.Combine(myDocumentsPath, "Mount and Blade II Bannerlord", "Configs", "SmithMod");
             _userRecipeFile = Path.Combine(_userConfigDir, "user_recipes.json");
 
-            var modBer = BasePath.Name;
-            _modPresetFile = Path.Combine(modBer, "Modules", "SmithMod", "Presets", "default_recipes.json");
+            _modPresetFile = Path.Combine(BasePath.Name, "Modules", "SmithMod", "Presets", "default_recipes.json");
         }
 
         public static void Initialize()
