@@ -37,10 +37,9 @@ namespace SmithMod
 
             try
             {
-                UIExtenderExSettings settings = UIExtenderExSettings.Instance;
                 // Makes UIExtenderEx write out the patched prefab XML, which is useful for
                 // checking the XPath targets above.
-                settings.DumpXML = true;
+                UIExtenderExSettings.Instance.DumpXML = true;
                 LogInfo("已开启 Prefab XML 导出调试模式");
             }
             catch (Exception ex)

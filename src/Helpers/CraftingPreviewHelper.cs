@@ -76,14 +76,12 @@ namespace SmithMod.Helpers
             // Falls back to the recipe name when no weapon name was saved.
             string finalWeaponName = string.IsNullOrEmpty(recipe.WeaponName) ? recipe.RecipeName : recipe.WeaponName;
             // The recipe's RecipeId is passed as the design's identifier.
-            var previewDesign = new TaleWorlds.Core.WeaponDesign(
+            return new WeaponDesign(
                 targetTemplate,
                 new TextObject(finalWeaponName),
                 slotArray,
                 recipe.RecipeId
             );
-
-            return previewDesign;
         }
     }
 }

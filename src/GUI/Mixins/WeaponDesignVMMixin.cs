@@ -54,8 +54,7 @@ namespace SmithMod.GUI.Mixins
         {
             if (ViewModel == null) return null;
             // ✅ 直接调用 Native 公开属性
-            string id = ViewModel.CurrentCraftedWeaponTemplateId;
-            return id;
+            return ViewModel.CurrentCraftedWeaponTemplateId;
         }
         public WeaponDesignVMMixin(WeaponDesignVM vm) : base(vm)
         {
