@@ -144,8 +144,7 @@ namespace SmithMod
                             SuggestedHeight=""72"">
                           <Children>
                             <!-- 条目按钮，承载选中态与点击事件 -->
-                            <!-- ====================== 修改3开始 ====================== -->
-                            <!-- 命令名从 ExecuteSelectRecipe 改为 ExecuteSelect，和RecipeItemVM方法名一致 -->
+                            <!-- 命令名 ExecuteSelect 即 RecipeItemVM 的选中方法 -->
                             <ButtonWidget
                                 DoNotPassEventsToChildren=""true""
                                 WidthSizePolicy=""StretchToParent""
@@ -153,7 +152,6 @@ namespace SmithMod
                                 Brush=""Crafting.History.Tuple""
                                 Command.Click=""ExecuteSelect""
                                 IsSelected=""@IsSelected"">
-                            <!-- ====================== 修改3结束 ====================== -->
                               <Children>
                                 <!-- 横向布局：左预览图 + 右配方名称 -->
                                 <ListPanel

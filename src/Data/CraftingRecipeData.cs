@@ -50,7 +50,7 @@ namespace SmithMod.Data
             AddSlotIfValid(CraftingPiece.PieceTypes.Handle, HandlePieceId, HandleSize);
             AddSlotIfValid(CraftingPiece.PieceTypes.Pommel, PommelPieceId, PommelSize);
 
-            SchemaVersion = 2; // ✅ 迁移完成标记v2格式
+            SchemaVersion = 2; // 迁移完成标记v2格式
         }
 
         /// <summary>

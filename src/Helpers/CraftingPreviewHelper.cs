@@ -26,7 +26,7 @@ namespace SmithMod.Helpers
                 return null;
             }
 
-            // ✅ 每种部件类型一个槽位
+            // 每种部件类型一个槽位
             int maxSlots = 4;
             // Indexed by (int)pieceType, one entry per piece type.
             var slotArray = new WeaponDesignElement[maxSlots];
@@ -37,10 +37,10 @@ namespace SmithMod.Helpers
             {
                 CraftingPiece.PieceTypes pieceType = (CraftingPiece.PieceTypes)slotData.PieceType;
                 
-                // 🔑【核心兼容逻辑】往武器写部件前：先检查当前武器支不支持这个部件槽
+                // 往武器写部件前：先检查当前武器支不支持这个部件槽
                 if (!targetTemplate.IsPieceTypeUsable(pieceType))
                 {
-                    continue; // ✅ 跳过不兼容的槽位，绝不强塞导致错乱
+                    continue; // 跳过不兼容的槽位，绝不强塞导致错乱
                 }
 
                 // An unknown piece is skipped with a warning here. A real load aborts instead.
@@ -59,7 +59,7 @@ namespace SmithMod.Helpers
                 matched++;
             }
 
-            // 步骤2：✅ 必填槽位校验（只检测当前武器支持的部件）
+            // 步骤2：必填槽位校验（只检测当前武器支持的部件）
             foreach (CraftingPiece.PieceTypes pieceType in Enum.GetValues(typeof(CraftingPiece.PieceTypes)))
             {
                 // 只检测 当前武器必须支持 的槽位，如果武器不支持，就算为null也是合法的！

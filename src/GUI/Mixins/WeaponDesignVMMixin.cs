@@ -53,7 +53,7 @@ namespace SmithMod.GUI.Mixins
         private string GetCurrentTemplateId()
         {
             if (ViewModel == null) return null;
-            // ✅ 直接调用 Native 公开属性
+            // 直接调用 Native 公开属性
             return ViewModel.CurrentCraftedWeaponTemplateId;
         }
         public WeaponDesignVMMixin(WeaponDesignVM vm) : base(vm)
@@ -156,7 +156,7 @@ namespace SmithMod.GUI.Mixins
         [DataSourceMethod]
         public void ExecuteSaveCurrentRecipe()
         {
-            // ✅ 调试1：确认按钮点击事件已触发
+            // 调试1：确认按钮点击事件已触发
             InformationManager.DisplayMessage(new InformationMessage("[调试1] 保存按钮点击事件已触发", Color.FromUint(4278235391u)));
 
             if (ViewModel == null)
@@ -339,7 +339,7 @@ namespace SmithMod.GUI.Mixins
         {
             if (SelectedRecipe == null) return;
 
-            // ✅ 从管理器重新读取最新完整数据
+            // 从管理器重新读取最新完整数据
             // 不能用列表里的 Recipe 属性（创建时快照，后续编辑不会更新）
             var latest = RecipeManager.Instance.GetRecipeById(SelectedRecipe.Id);
             if (latest == null) return;
@@ -357,7 +357,7 @@ namespace SmithMod.GUI.Mixins
             string targetId = SelectedRecipe.Id;
             string currentName = SelectedRecipe.RecipeName;
 
-            // ✅ 使用非阻塞输入弹窗
+            // 使用非阻塞输入弹窗
             InformationManager.ShowTextInquiry(new TextInquiryData(
                 "重命名配方",                    // 弹窗标题
                 "请输入新的配方名称",             // 提示文本
@@ -370,7 +370,7 @@ namespace SmithMod.GUI.Mixins
                 false,
                 null,                          // 无输入验证
                 string.Empty,
-                currentName                   // ✅ 关键：预填当前名称
+                currentName                   // 预填当前名称
             ));
         }
 
@@ -389,7 +389,7 @@ namespace SmithMod.GUI.Mixins
             bool success = RecipeManager.Instance.UpdateRecipeName(recipeId, newName);
             if (success)
             {
-                // ✅ 必须刷新列表，否则UI不显示新名字
+                // 必须刷新列表，否则UI不显示新名字
                 LoadRecipeList();
 
                 // 重新选中该项
@@ -413,7 +413,7 @@ namespace SmithMod.GUI.Mixins
         [DataSourceMethod]
         public void ExecuteImportRecipes()
         {
-            // ✅ 使用非阻塞输入弹窗
+            // 使用非阻塞输入弹窗
             InformationManager.ShowTextInquiry(new TextInquiryData(
                 "导入配方",                    // 弹窗标题
                 "请输入配方文件名（支持带/不带.json后缀）",  // 提示文本

@@ -28,7 +28,7 @@ namespace SmithMod.GUI.ViewModels
             : base(CraftingPreviewHelper.CreateSafeWeaponDesign(recipe), onSelect)
         {
             _recipe = recipe;
-            // ✅ 使用自动生成的 RecipeId 而不是可能重复的 RecipeName
+            // 使用自动生成的 RecipeId 而不是可能重复的 RecipeName
             Id = recipe.RecipeId;
             // Going through the setter also fills the base Name used by the native list.
             RecipeName = recipe.RecipeName;
@@ -45,10 +45,10 @@ namespace SmithMod.GUI.ViewModels
                 if (_recipeName != value)
                 {
                     _recipeName = value;
-                    // ✅ 同步设置父类的 Name 属性，否则原生列表不会显示
+                    // 同步设置父类的 Name 属性，否则原生列表不会显示
                     this.Name = value;
                     OnPropertyChanged(nameof(RecipeName));
-                    OnPropertyChanged(nameof(Name)); // ✅ 通知UI `Name` 属性变化
+                    OnPropertyChanged(nameof(Name)); // 通知UI `Name` 属性变化
                 }
             }
         }
